@@ -41,7 +41,7 @@ static Display *x(void) {
     return display;
 }
 
-/* The keysym of a virtual key; generic modifiers give the left one in *sym and the right in
+/* The keysym of a virtual key; a generic modifier gives its left key here and its right key in
  * *other. 0 when the key is not in the table. */
 static KeySym keysymOf(int vk, KeySym *other) {
     static const KeySym modifiers[] = { XK_Shift_L, XK_Shift_R, XK_Control_L, XK_Control_R,
@@ -217,7 +217,11 @@ int SystemParametersInfo(uint32_t action, uint32_t param, FilterKeys *keys, uint
         return 1;
     }
     XkbDescPtr keyboard = XkbGetMap(display, 0, XkbUseCoreKbd);
-    if (!keyboard || XkbGetControls(display, XkbAllControlsMask, keyboard) != Success) return 0;
+    if (!keyboard) return 0;
+    if (XkbGetControls(display, XkbAllControlsMask, keyboard) != Success) {
+        XkbFreeKeyboard(keyboard, 0, True);
+        return 0;
+    }
     memset(keys, 0, sizeof *keys);
     keys->size = sizeof *keys;
     keys->flags = keyboard->ctrls->enabled_ctrls & XkbAccessXKeysMask ? 0x4 : 0;
