@@ -76,10 +76,10 @@ public class ExplorerBridgeTests
         using (var bridge = Bridge("16656")) // Shift then A.
         {
             Started.Input("keydown shift key a keyup shift");
-            Assert.Contains("key 0x41 kept", bridge.Error());
+            Assert.True(bridge.ErrorWith("key 0x41 kept"));
         }
         using var single = Bridge("16");
         Started.Input("keydown shift key a keyup shift");
-        Assert.Null(single.Error(Quiet));
+        Assert.False(single.ErrorWith("kept", Quiet));
     }
 }

@@ -53,8 +53,15 @@ sealed class Started : IDisposable
     /// <summary>The next stdout line, or null when none comes within the time.</summary>
     public string? Line(int milliseconds = 5000) => output.TryTake(out var line, milliseconds) ? line : null;
 
-    /// <summary>The next stderr line, or null when none comes within the time.</summary>
-    public string? Error(int milliseconds = 5000) => errors.TryTake(out var line, milliseconds) ? line : null;
+    /// <summary>Whether a stderr line holding the text comes within the time; Mono's own
+    /// warnings on stderr are passed over.</summary>
+    public bool ErrorWith(string text, int milliseconds = 5000)
+    {
+        var end = DateTime.Now.AddMilliseconds(milliseconds);
+        while (errors.TryTake(out var line, Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)))
+            if (line.Contains(text)) return true;
+        return false;
+    }
 
     public void Send(string command)
     {
