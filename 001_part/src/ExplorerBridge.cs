@@ -227,8 +227,10 @@ class ExplorerBridge {
     static object SelectedAnchor(IntPtr window) {
         try {
             AutomationElement root = AutomationElement.FromHandle(window);
-            var selected = root.FindFirst(TreeScope.Descendants,
-                new PropertyCondition(SelectionItemPattern.IsSelectedProperty, true));
+            // Only a selected list item is a file; a selected tree node or ribbon tab is not.
+            var selected = root.FindFirst(TreeScope.Descendants, new AndCondition(
+                new PropertyCondition(SelectionItemPattern.IsSelectedProperty, true),
+                new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.ListItem)));
             if (selected == null) return null;
 
             var bounds = selected.Current.BoundingRectangle;
@@ -283,7 +285,7 @@ class ExplorerBridge {
                                     if (System.IO.File.Exists(path)) result.Add(path);
                                 } finally { Marshal.ReleaseComObject(current); }
                             }
-                        } finally { Marshal.ReleaseComObject(items); }
+                        } finally { Marshal.ReleaseComObject(items); Marshal.ReleaseComObject(folder); }
                     } finally { Marshal.ReleaseComObject(raw); }
                 }
                 return result;
@@ -302,7 +304,7 @@ class ExplorerBridge {
                                 if (System.IO.File.Exists(path)) result.Add(path);
                             } finally { Marshal.ReleaseComObject(selected); }
                         }
-                    } finally { Marshal.ReleaseComObject(items); }
+                    } finally { Marshal.ReleaseComObject(items); Marshal.ReleaseComObject(folder); }
                 } finally { Marshal.ReleaseComObject(current); }
             }
         } catch (Exception error) {
