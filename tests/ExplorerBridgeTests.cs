@@ -8,7 +8,7 @@ public class ExplorerBridgeTests
 
     static Started Bridge(string binding)
     {
-        var bridge = new Started("001_part", "ExplorerBridge", binding);
+        var bridge = new Started("ExplorerBridge", binding);
         Thread.Sleep(2000); // Mono's start-up, the timer and the hook.
         return bridge;
     }
@@ -18,7 +18,7 @@ public class ExplorerBridgeTests
     [InlineData("4112")] // Shift then Shift.
     public void BindingThatFailsItsCheckExitsAtOnceWithNoOutput(string binding)
     {
-        using var bridge = new Started("001_part", "ExplorerBridge", binding);
+        using var bridge = new Started("ExplorerBridge", binding);
         Assert.NotNull(bridge.Exit());
         Assert.Null(bridge.Line(0));
     }

@@ -4,7 +4,7 @@ public class FilterKeysControlTests
 {
     static (int?, string?) Run(string arguments, bool display = true)
     {
-        using var program = new Started("002_part", "FilterKeysControl", arguments, display);
+        using var program = new Started("FilterKeysControl", arguments, display);
         int? code = program.Exit();
         return (code, program.Line(0));
     }

@@ -6,7 +6,7 @@ public class GripReleaseTests
     public void ExitsZeroWhenTheLeftButtonGoesUp()
     {
         Started.Input("mousedown 1");
-        using var grip = new Started("003_part", "GripRelease");
+        using var grip = new Started("GripRelease");
         try
         {
             Assert.Null(grip.Exit(1500));
@@ -22,7 +22,7 @@ public class GripReleaseTests
     public void EscapeWhileTheButtonIsHeldExitsOne()
     {
         Started.Input("mousedown 1");
-        using var grip = new Started("003_part", "GripRelease");
+        using var grip = new Started("GripRelease");
         try
         {
             Assert.Null(grip.Exit(1500));

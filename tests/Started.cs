@@ -13,10 +13,10 @@ sealed class Started : IDisposable
     readonly Process process;
     readonly BlockingCollection<string> output = new(), errors = new();
 
-    public Started(string part, string name, string arguments = "", bool display = true)
-        : this("mono", $"{Path.Combine(Root, part, "bin", Configuration, "net48", name)}.exe {arguments}", display) { }
+    public Started(string name, string arguments = "", bool display = true)
+        : this(display, "mono", $"{Path.Combine(Root, name, "bin", Configuration, "net48", name)}.exe {arguments}") { }
 
-    Started(string file, string arguments, bool display)
+    Started(bool display, string file, string arguments)
     {
         var start = new ProcessStartInfo(file, arguments)
         {
@@ -36,7 +36,7 @@ sealed class Started : IDisposable
     /// <summary>The stand-in Explorer window, in front with its file view focused.</summary>
     public static Started Explorer(string arguments = "")
     {
-        var explorer = new Started(Path.Combine(Root, "stubs", "explorer"), arguments, true);
+        var explorer = new Started(true, Path.Combine(Root, "stubs", "explorer"), arguments);
         Thread.Sleep(500);
         return explorer;
     }
