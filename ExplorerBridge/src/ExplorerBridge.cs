@@ -261,16 +261,14 @@ class ExplorerBridge {
         object shell = null, windows = null;
         try {
             shell = Activator.CreateInstance(Type.GetTypeFromProgID("Shell.Application"));
-            dynamic app = shell;
-            windows = app.Windows();
-            string title = GetWindowClass(window);
-            if (title == "Progman" || title == "WorkerW") {
-                object desktop = windows;
+            windows = ((dynamic)shell).Windows();
+            string windowClass = GetWindowClass(window);
+            if (windowClass == "Progman" || windowClass == "WorkerW") {
                 object location = 0, rootLocation = 0;
                 int hwnd = 0;
                 // With the desktop class, FindWindowSW with option 8 returns the desktop view; its
                 // Document lists the desktop selection.
-                object raw = ((dynamic)desktop).FindWindowSW(ref location, ref rootLocation, 8, out hwnd, 1);
+                object raw = ((dynamic)windows).FindWindowSW(ref location, ref rootLocation, 8, out hwnd, 1);
                 if (raw != null) {
                     try {
                         dynamic view = raw;
